@@ -1,0 +1,11 @@
+namespace BluBoxControlServer.Business
+{
+    /// <summary>
+    /// Per-card attribute keys; member order fixes their numeric values.
+    /// </summary>
+    public enum BluCardAttributeKeys
+    {
+        LastErrorFlag,
+        LastSendErrorMailDateUtc
+    }
+}

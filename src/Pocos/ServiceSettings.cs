@@ -1,0 +1,9 @@
+namespace BluBoxControlServer.Pocos
+{
+    /// <summary>
+    /// Has no members, so an instance carries no settings.
+    /// </summary>
+    public class ServiceSettings
+    {
+    }
+}
