@@ -111,7 +111,7 @@ namespace BluBoxControlServer.Business
                 {
                     // A poll without error overwrites the stored last error with the current
                     // details type.
-                    AttributeController.Save(AttributeName.LastCardError, status.ErrorDetailsType.ToString(), status.BluCardID, AttributeObjectType.BluCard);
+                    AttributeController.Save(AttributeName.LastCardError, status.ErrorDetailsType.ConvertToString(), status.BluCardID, AttributeObjectType.BluCard);
                 }
             }
             catch (Exception e)

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Data.SQLite;
 using System.IO;
 using System.Reflection;
@@ -335,9 +336,10 @@ namespace BluBoxControlServer.Tools.SQLLite
 
 			// All cards share one IP and differ by port. The same IP and port appears in both
 			// boxes.
+			var testBluCardIP = ConfigurationManager.AppSettings["TestBluCardIP"];
 			var bluCard1InBluBox1 = new BluCard
 			{
-				IP = "203.0.113.10",
+				IP = testBluCardIP,
 				Port = "8050",
 				Name = "BluCard 1 in Box 1",
 				Password = string.Empty,
@@ -348,7 +350,7 @@ namespace BluBoxControlServer.Tools.SQLLite
 
 			var bluCard2InBluBox1 = new BluCard
 			{
-				IP = "203.0.113.10",
+				IP = testBluCardIP,
 				Port = "8060",
 				Name = "BluCard 2 in Box 1",
 				Password = string.Empty,
@@ -359,7 +361,7 @@ namespace BluBoxControlServer.Tools.SQLLite
 
 			var bluCard1InBluBox2 = new BluCard
 			{
-				IP = "203.0.113.10",
+				IP = testBluCardIP,
 				Port = "8050",
 				Name = "BluCard 1 in Box 2",
 				Password = string.Empty,
@@ -370,7 +372,7 @@ namespace BluBoxControlServer.Tools.SQLLite
 
 			var bluCard2InBluBox2 = new BluCard
 			{
-				IP = "203.0.113.10",
+				IP = testBluCardIP,
 				Port = "8060",
 				Name = "BluCard 2 in Box 2",
 				Password = string.Empty,
@@ -381,7 +383,7 @@ namespace BluBoxControlServer.Tools.SQLLite
 
 			var bluCard3InBluBox2 = new BluCard
 			{
-				IP = "203.0.113.10",
+				IP = testBluCardIP,
 				Port = "8050",
 				Name = "BluCard 3 in Box 2",
 				Password = string.Empty,
