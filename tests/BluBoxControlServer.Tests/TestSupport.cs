@@ -40,8 +40,9 @@ namespace BluBoxControlServer.Tests
 			{
 				return Client().GetVersion(ApiKey) != null;
 			}
-			catch (CommunicationException)
+			catch (Exception)
 			{
+				// Refused, or cut off while the endpoint closes.
 				return false;
 			}
 		}
