@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
-using System.Threading;
 
 namespace BluCardStandIn
 {
@@ -15,36 +14,17 @@ namespace BluCardStandIn
 	{
 		public static void Main(string[] args)
 		{
-			Start(args[0], args.Skip(1).Select(int.Parse).ToArray());
-			Console.WriteLine("BluCard stand-in serves '{0}' on 127.0.0.1 ports {1}.", args[0], string.Join(", ", args.Skip(1)));
-			Thread.Sleep(Timeout.Infinite);
-		}
-
-		public static HttpListener Start(string folder, params int[] ports)
-		{
 			var listener = new HttpListener();
-			foreach (var port in ports)
+			foreach (var port in args.Skip(1))
 			{
-				listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+				listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", int.Parse(port)));
 			}
 			listener.Start();
-			new Thread(() =>
+			Console.WriteLine("BluCard stand-in serves '{0}' on 127.0.0.1 ports {1}.", args[0], string.Join(", ", args.Skip(1)));
+			while (true)
 			{
-				while (listener.IsListening)
-				{
-					HttpListenerContext context;
-					try
-					{
-						context = listener.GetContext();
-					}
-					catch (Exception)
-					{
-						return;
-					}
-					answer(context, folder);
-				}
-			}) { IsBackground = true }.Start();
-			return listener;
+				answer(listener.GetContext(), args[0]);
+			}
 		}
 
 		private static void answer(HttpListenerContext context, string folder)
