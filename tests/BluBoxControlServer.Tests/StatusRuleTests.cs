@@ -39,6 +39,16 @@ namespace BluBoxControlServer.Tests
 			return BluCardXmlController.ParseXmlToBluCardStatus(_card, status, document("sbl_data.xml"));
 		}
 
+		/// <summary>
+		/// The first element of that name in the document, with its tags.
+		/// </summary>
+		private static string firstElement(string xml, string name)
+		{
+			var start = xml.IndexOf("<" + name + ">", StringComparison.Ordinal);
+			var end = xml.IndexOf("</" + name + ">", StringComparison.Ordinal) + name.Length + 3;
+			return xml.Substring(start, end - start);
+		}
+
 		private static string bits(params int[] set)
 		{
 			return new string(Enumerable.Range(0, 150).Select(bit => set.Contains(bit) ? '1' : '0').ToArray());
@@ -90,10 +100,10 @@ namespace BluBoxControlServer.Tests
 		public void ParseXml_MergesTheChannelsByIndex_AndReadsLnbsSystemAndLeds()
 		{
 			var status = document("status.xml");
-			var sat0 = status.Substring(status.IndexOf("<sat>"), status.IndexOf("</sat>") + 6 - status.IndexOf("<sat>"));
+			var sat0 = firstElement(status, "sat");
 			status = status.Replace(sat0, "").Replace("</frontend>", sat0 + "</frontend>");
 			var sbl = document("sbl_data.xml");
-			var kanal0 = sbl.Substring(sbl.IndexOf("<kanal>"), sbl.IndexOf("</kanal>") + 8 - sbl.IndexOf("<kanal>"));
+			var kanal0 = firstElement(sbl, "kanal");
 			sbl = sbl.Replace(kanal0, "").Replace("</backend>", kanal0 + "</backend>");
 
 			var result = BluCardXmlController.ParseXmlToBluCardStatus(_card, status, sbl);
@@ -116,7 +126,7 @@ namespace BluBoxControlServer.Tests
 		public void ParseXml_TranslatesTheSblCodes(string enabled, string mode, string modulation, string rfSignal, string outputMode, string constellation)
 		{
 			var sbl = document("sbl_data.xml");
-			var kanal0 = sbl.Substring(sbl.IndexOf("<kanal>"), sbl.IndexOf("</kanal>") + 8 - sbl.IndexOf("<kanal>"));
+			var kanal0 = firstElement(sbl, "kanal");
 			sbl = sbl.Replace(kanal0, kanal0.Replace("<enabled>1<", "<enabled>" + enabled + "<").Replace("<betriebsart>0<", "<betriebsart>" + mode + "<").Replace("<modulation>4<", "<modulation>" + modulation + "<"));
 
 			var channel = BluCardXmlController.ParseXmlToBluCardStatus(_card, document("status.xml"), sbl).BluChannels[0];
@@ -145,12 +155,19 @@ namespace BluBoxControlServer.Tests
 			new Thread(() =>
 			{
 				var logo = File.ReadAllBytes(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "card", "spaunlogo_b.gif"));
-				while (true)
+				while (locked.IsListening)
 				{
-					var context = locked.GetContext();
-					context.Response.StatusCode = context.Request.Url.AbsolutePath.EndsWith(".gif") ? 200 : 403;
-					context.Response.OutputStream.Write(logo, 0, logo.Length);
-					context.Response.Close();
+					try
+					{
+						var context = locked.GetContext();
+						context.Response.StatusCode = context.Request.Url.AbsolutePath.EndsWith(".gif") ? 200 : 403;
+						context.Response.OutputStream.Write(logo, 0, logo.Length);
+						context.Response.Close();
+					}
+					catch (HttpListenerException)
+					{
+						// Closed by the test.
+					}
 				}
 			}) { IsBackground = true }.Start();
 			var status = BluCardController.GetStatus(_card);
