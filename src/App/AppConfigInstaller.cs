@@ -111,8 +111,10 @@ namespace BluBoxControlServer.App
 		{
 			var properties = IPGlobalProperties.GetIPGlobalProperties();
 			var tcpConnInfoArray = properties.GetActiveTcpConnections();
-			// A port counts as free when no active TCP connection uses it as its local port.
-			return tcpConnInfoArray.All(information => information.LocalEndPoint.Port != portNumber);
+			// A port counts as free when no active TCP connection uses it as its local port and
+			// no listener is bound to it.
+			return tcpConnInfoArray.All(information => information.LocalEndPoint.Port != portNumber)
+				&& properties.GetActiveTcpListeners().All(endPoint => endPoint.Port != portNumber);
 		}
 
 		public static bool Reset()

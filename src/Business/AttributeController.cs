@@ -110,10 +110,11 @@ namespace BluBoxControlServer.Business
 				{
 					using (SQLiteCommand command = new SQLiteCommand(connection)
 												  {
-													  CommandText = @"SELECT MIN(Value) AS Value FROM Attributes
+													  CommandText = @"SELECT Value FROM Attributes
 																WHERE ObjectType = @ObjectType
 																	AND Name = @Name
-																	AND ObjectID IN (SELECT ID FROM BluCards WHERE BluBoxID IN (SELECT ID FROM BluBoxes WHERE CustomerID = @CustomerID))"
+																	AND ObjectID IN (SELECT ID FROM BluCards WHERE BluBoxID IN (SELECT ID FROM BluBoxes WHERE CustomerID = @CustomerID))
+																ORDER BY substr(Value, 7, 4), substr(Value, 1, 5), substr(Value, 12) LIMIT 1"
 												  })
 					{
 						command.Parameters.Add(new SQLiteParameter("@Name")
@@ -134,9 +135,10 @@ namespace BluBoxControlServer.Business
 
 						using (SQLiteDataReader reader = command.ExecuteReader())
 						{
-							// An aggregate query always returns exactly one row, so this branch
-							// always runs. When no card matches, MIN yields NULL, its text is
-							// empty, the parse fails and the result is DateTime.MinValue.
+							// The dates are stored as invariant "MM/dd/yyyy HH:mm:ss" text, so
+							// the rows are ordered by year, then month and day, then time, and
+							// the first is the earliest. With no matching card there is no row
+							// and DateTime.MinValue is returned.
 							if (reader.HasRows)
 							{
 								DateTime result;
@@ -255,10 +257,11 @@ namespace BluBoxControlServer.Business
 				{
 					using (SQLiteCommand command = new SQLiteCommand(connection)
 												  {
-													  CommandText = @"SELECT MIN(Value) AS Value FROM Attributes
+													  CommandText = @"SELECT Value FROM Attributes
 																WHERE ObjectType = @ObjectType
 																	AND Name = @Name
-																	AND ObjectID IN (SELECT ID FROM BluCards WHERE BluBoxID = @BluBoxID)"
+																	AND ObjectID IN (SELECT ID FROM BluCards WHERE BluBoxID = @BluBoxID)
+																ORDER BY substr(Value, 7, 4), substr(Value, 1, 5), substr(Value, 12) LIMIT 1"
 												  })
 					{
 						command.Parameters.Add(new SQLiteParameter("@Name")
@@ -280,9 +283,10 @@ namespace BluBoxControlServer.Business
 
 						using (SQLiteDataReader reader = command.ExecuteReader())
 						{
-							// MIN always yields one row, so this branch always runs. With no
-							// matching card the value is NULL, the parse fails and
-							// DateTime.MinValue is returned.
+							// The dates are stored as invariant "MM/dd/yyyy HH:mm:ss" text, so
+							// the rows are ordered by year, then month and day, then time, and
+							// the first is the earliest. With no matching card there is no row
+							// and DateTime.MinValue is returned.
 							if (reader.HasRows)
 							{
 								DateTime result;

@@ -461,8 +461,7 @@ namespace BluBoxControlServer.Business
 			catch (WebException webException)
 			{
 				// Only a 403 response gets its own "locked" message. Any other HTTP error status
-				// leaves the result empty with no message, and GetStatus still reports it as an
-				// error through its empty-data check.
+				// is reported with the exception's message, as a transport failure is.
 				if (webException.Status == WebExceptionStatus.ProtocolError && webException.Response != null)
 				{
 					using (var resp = (HttpWebResponse)webException.Response)
@@ -474,6 +473,8 @@ namespace BluBoxControlServer.Business
 							return string.Empty;
 						}
 					}
+					errorMessage = handleException(bluCard, webException);
+					return string.Empty;
 				}
 				else
 				{
@@ -525,8 +526,7 @@ namespace BluBoxControlServer.Business
 			catch (WebException webException)
 			{
 				// Only a 403 response gets its own "locked" message. Any other HTTP error status
-				// leaves the result empty with no message, and GetStatus still reports it as an
-				// error through its empty-status check.
+				// is reported with the exception's message, as a transport failure is.
 				if (webException.Status == WebExceptionStatus.ProtocolError && webException.Response != null)
 				{
 					using (var resp = (HttpWebResponse)webException.Response)
@@ -538,6 +538,8 @@ namespace BluBoxControlServer.Business
 							return string.Empty;
 						}
 					}
+					errorMessage = handleException(bluCard, webException);
+					return string.Empty;
 				}
 				else
 				{
@@ -857,9 +859,12 @@ namespace BluBoxControlServer.Business
 
 			try
 			{
-				// Success here only means the card answered. The body is not read.
-				WebResponse response = request.GetResponse();
-				Stream data = response.GetResponseStream();
+				// Success here only means the card answered. The body is not read, and the
+				// response is closed so its connection is free for the next request.
+				using (WebResponse response = request.GetResponse())
+				{
+					Stream data = response.GetResponseStream();
+				}
 			}
 			catch (Exception exc)
 			{

@@ -108,11 +108,11 @@ namespace BluBoxControlServer.Business
 					EvaluateChannelLed(status.BluLeds[i], errorDescription, status.ErrorDetailsType);
 				}
 
-				if (status.BluLeds[i].Name.ToLowerInvariant().Contains("lbn"))
+				if (status.BluLeds[i].Name.ToLowerInvariant().Contains("lnb"))
 				{
-					// Pairs the LED with the LNB at the same position, so BluLbns needs an entry
-					// at index i.
-					EvaluateLbnLed(status.BluLeds[i], status.BluLbns[i], errorDescription, status.ErrorDetailsType);
+					// Only lnb1 reads its LNB's status, and lnb1 is the first LNB, so the first
+					// entry of BluLbns is passed.
+					EvaluateLbnLed(status.BluLeds[i], status.BluLbns.FirstOrDefault(), errorDescription, status.ErrorDetailsType);
 				}
 
 				if (i < status.BluChannels.Count)
@@ -355,8 +355,8 @@ namespace BluBoxControlServer.Business
 		#region EvaluateChannelLed
 
 		/// <summary>
-		/// The LED name carries a 0-based number: "channel0" is shown as Channel 1. Flags use that
-		/// number directly, so channel0 amber sets bit 44.
+		/// The LED name carries a 0-based number: "channel0" is shown as Channel 1, and its flags
+		/// use the block of Channel 1 that the C/N check uses, so channel0 amber sets bit 54.
 		/// </summary>
 		private static void EvaluateChannelLed(BluLed led, StringBuilder errorDescription, BitArray errorFlag)
 		{
@@ -366,17 +366,17 @@ namespace BluBoxControlServer.Business
 			{
 				case "amber":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Error: signal dependent malfunction. Led color amper", channelId + 1));
-					errorFlag[40 + channelId * 10 + 4] = true;
+					errorFlag[40 + (channelId + 1) * 10 + 4] = true;
 					break;
 
 				case "flashing":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Error: Hardware defect. Led flashing", channelId + 1));
-					errorFlag[40 + channelId * 10 + 2] = true;
+					errorFlag[40 + (channelId + 1) * 10 + 2] = true;
 					break;
 
 				case "off":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Warning: Channel is off.", channelId + 1));
-					errorFlag[40 + channelId * 10 + 3] = true;
+					errorFlag[40 + (channelId + 1) * 10 + 3] = true;
 					break;
 			}
 		}

@@ -140,7 +140,7 @@ namespace BluBoxControlServer.Business
             if (lastErrorDateUtc.AddMinutes(remindMinutes) > DateTime.UtcNow)
             {
                 Log.Instance.Info(string.Format("NOT sending error notification email for card {0}, because notified already within the last {1} minutes. ", bluCard.ID, remindMinutes));
-                Log.Instance.Info(string.Format("Last error at: {0}. Next time to send notification at: {1}", lastErrorDateUtc.ToLocalTime(), DateTime.Now.AddMinutes(remindMinutes)));
+                Log.Instance.Info(string.Format("Last error at: {0}. Next time to send notification at: {1}", lastErrorDateUtc.ToLocalTime(), lastErrorDateUtc.ToLocalTime().AddMinutes(remindMinutes)));
                 return false;
             }
 

@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Net;
 using System.Net.Mail;
+using System.Net.Sockets;
 
 namespace BluBoxControlServer.Tools
 {
@@ -17,8 +18,8 @@ namespace BluBoxControlServer.Tools
             SmtpClient client;
             try
             {
-                // This logs the full body and does a DNS lookup before any client exists, so an
-                // unresolvable host fails here, before sending.
+                // This logs the full body and does a DNS lookup before any client exists. An
+                // unresolvable host is logged with an empty IP and fails when sending.
                 Log.Instance.Info(string.Format("Sending e-mail message. SMTP server: '{0}' (IP '{1}'), sender: '{2}', receiver: '{3}', subject: '{4}', body: '{5}', use SSL: '{6}'.", smtpServer, safeResolveIPAddress(smtpServer), message.From, message.To, message.Subject, message.Body, useSsl));
                
                 if (string.IsNullOrEmpty(smtpServer))
@@ -41,8 +42,11 @@ namespace BluBoxControlServer.Tools
                         SetCredentials(smtpUserName, client, smtpPassword);
                     }
                 }
-                client.EnableSsl = useSsl;
-                client.Send(message);
+                using (client)
+                {
+                    client.EnableSsl = useSsl;
+                    client.Send(message);
+                }
             }
             catch (Exception err)
             {
@@ -68,7 +72,15 @@ namespace BluBoxControlServer.Tools
                 return string.Empty;
             }
 
-            var iphostentry = Dns.GetHostEntry(hostName);
+            IPHostEntry iphostentry;
+            try
+            {
+                iphostentry = Dns.GetHostEntry(hostName);
+            }
+            catch (SocketException)
+            {
+                return string.Empty;
+            }
 
             if (iphostentry.AddressList == null || iphostentry.AddressList.Length == 0)
             {

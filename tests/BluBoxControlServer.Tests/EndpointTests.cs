@@ -146,6 +146,13 @@ namespace BluBoxControlServer.Tests
 			_client.SetAllErrorReadingDateUtc(ApiKey);
 			Assert.True(_client.BluBoxGetByID(box.ID, ApiKey).LastErrorReadDateUtc > read);
 			Assert.True(_client.CustomerGetByID(customer.ID, ApiKey).LastErrorReadDateUtc > read);
+
+			// Of reading dates in different years, the earliest is the box's and the customer's.
+			var earliest = new DateTime(2025, 12, 20, 8, 0, 0);
+			AttributeController.SaveDateTimeUtc(AttributeName.LastCardErrorReadingDateUtc, earliest, card.ID, AttributeObjectType.BluCard);
+			AttributeController.SaveDateTimeUtc(AttributeName.LastCardErrorReadingDateUtc, new DateTime(2026, 1, 5, 9, 0, 0), other.ID, AttributeObjectType.BluCard);
+			Assert.Equal(earliest, _client.BluBoxGetByID(box.ID, ApiKey).LastErrorReadDateUtc);
+			Assert.Equal(earliest, _client.CustomerGetByID(customer.ID, ApiKey).LastErrorReadDateUtc);
 		}
 
 		[Fact]
@@ -216,12 +223,16 @@ namespace BluBoxControlServer.Tests
 		}
 
 		[Fact]
-		public void CheckConnection_AnswersSuccessForACard_AndTheErrorForAClosedPort()
+		public void CheckConnection_AnswersSuccessForACardEachTime_AndTheErrorForAClosedPort()
 		{
 			var closedPort = FreePort();
 			using (new CardStandIn(8050))
 			{
-				Assert.Equal("Connection to the BluCard 127.0.0.1:8050 successfully.", _client.BluCardCheckConnection("127.0.0.1", 8050, "", "", ApiKey));
+				// More checks than the two connections a host gets at once.
+				for (int i = 0; i < 3; i++)
+				{
+					Assert.Equal("Connection to the BluCard 127.0.0.1:8050 successfully.", _client.BluCardCheckConnection("127.0.0.1", 8050, "", "", ApiKey));
+				}
 				Assert.Contains("ConnectFailure", _client.BluCardCheckConnection("127.0.0.1", closedPort, "", "", ApiKey));
 			}
 		}

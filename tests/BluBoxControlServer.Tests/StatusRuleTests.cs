@@ -59,9 +59,12 @@ namespace BluBoxControlServer.Tests
 		[InlineData("<system>green", "<system>amber", "Card-Warning: High temperature. Fan was turned on. Led color amber", 5)]
 		[InlineData("<system>green", "<system>flashing", "Card-Error: Critical temperature, forced shutdown. Led flashing", 6)]
 		[InlineData("<system>green", "<system>off", "Card-Error: Module not ready to work. Led off", 7)]
-		[InlineData("<channel0>green", "<channel0>amber", "Channel 1-Error: signal dependent malfunction. Led color amper", 44)]
-		[InlineData("<channel0>green", "<channel0>flashing", "Channel 1-Error: Hardware defect. Led flashing", 42)]
-		[InlineData("<channel0>green", "<channel0>off", "Channel 1-Warning: Channel is off.", 43)]
+		[InlineData("<channel0>green", "<channel0>amber", "Channel 1-Error: signal dependent malfunction. Led color amper", 54)]
+		[InlineData("<channel0>green", "<channel0>flashing", "Channel 1-Error: Hardware defect. Led flashing", 52)]
+		[InlineData("<channel0>green", "<channel0>off", "Channel 1-Warning: Channel is off.", 53)]
+		[InlineData("<lnb2>green", "<lnb2>amber", "Card-Error: lnb2 error. Led color amber", 41)]
+		[InlineData("<lnb1>green", "<lnb1>flashing", "Card-Error: lnb1 short circuit. Led flashing", 32)]
+		[InlineData("<lnb2>green", "<lnb2>off", "Card-Error: lnb2 not locked. Led off", 43)]
 		[InlineData("<sat_c_n>12.4", "<sat_c_n>3.5", "Channel 1-Warning: The Sat C/N falls below the warning limit of 6 dB. Current value: 3.5 dB", 50)]
 		[InlineData("<sat_c_n>12.4", "<sat_c_n>n/a", "Channel 1-Warning: The Sat C/N falls below the warning limit of 6 dB", 50)]
 		[InlineData("<sat_ber>0", "<sat_ber>500", "Channel 1-Warning: Bit error rate exceeds the warning limit of 100. Current Bit error rate: 500", 56)]
@@ -78,6 +81,16 @@ namespace BluBoxControlServer.Tests
 			Assert.Equal(BluCardStatusError.Data, status.ErrorType);
 			Assert.Equal(line + Environment.NewLine, status.ErrorDescription);
 			Assert.Equal(bits(bit), status.ErrorDetailsType.ConvertToString());
+		}
+
+		[Fact]
+		public void EvaluateStatus_Lnb1AmberIsNoError_OnlyWhileItsLnbIsInOut()
+		{
+			Assert.False(parse("<lnb1>green", "<lnb1>amber").HasError);
+
+			var status = parse("<lnb1>green", "<lnb1>amber", "<status>in_out", "<status>in");
+			Assert.Equal("Card-Error: lnb1 error. Led color amber" + Environment.NewLine, status.ErrorDescription);
+			Assert.Equal(bits(31), status.ErrorDetailsType.ConvertToString());
 		}
 
 		[Theory]
@@ -114,7 +127,7 @@ namespace BluBoxControlServer.Tests
 			Assert.Equal(new[] { "0", "-2" }, result.BluChannels.Select(channel => channel.OutputLevelOffset));
 			Assert.Equal("in_out", result.BluLbns.Single().Status);
 			Assert.Equal("45,5 °C", result.BluSystem.TemperatureBoard);
-			Assert.Equal(new[] { "power", "system", "channel0", "channel1" }, result.BluLeds.Select(led => led.Name));
+			Assert.Equal(new[] { "power", "system", "channel0", "channel1", "lnb1", "lnb2" }, result.BluLeds.Select(led => led.Name));
 		}
 
 		[Theory]
