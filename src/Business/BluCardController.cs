@@ -473,14 +473,10 @@ namespace BluBoxControlServer.Business
 							return string.Empty;
 						}
 					}
-					errorMessage = handleException(bluCard, webException);
-					return string.Empty;
 				}
-				else
-				{
-					errorMessage = handleException(bluCard, webException);
-					return string.Empty;
-				}
+
+				errorMessage = handleException(bluCard, webException);
+				return string.Empty;
 			}
 			catch (IOException ioException)
 			{
@@ -538,14 +534,10 @@ namespace BluBoxControlServer.Business
 							return string.Empty;
 						}
 					}
-					errorMessage = handleException(bluCard, webException);
-					return string.Empty;
 				}
-				else
-				{
-					errorMessage = handleException(bluCard, webException);
-					return string.Empty;
-				}
+
+				errorMessage = handleException(bluCard, webException);
+				return string.Empty;
 			}
 			catch (IOException ioException)
 			{
