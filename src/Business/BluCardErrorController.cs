@@ -152,19 +152,19 @@ namespace BluBoxControlServer.Business
 					errorDescription.AppendLine(@"BluBoxControlServer-Error: The configuration of the BluBoxControlServer is misconfigured. The value of 'CNWarningLevel' must be a number");
 					// Bit 8 marks a non-numeric CNWarningLevel. No channel is checked in that
 					// case.
-					errorFlags[8] = true;
+					errorFlags[ErrorDetailsFlag.CNWarningLevelConfig] = true;
 				}
 				else if (!double.TryParse(channel.SatCN, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out cnValue))
 				{
 					// A C/N value that is not a number is reported as below the limit, with no
 					// current value.
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Warning: The Sat C/N falls below the warning limit of {1} dB", channelID, warningLimit));
-					errorFlags[40 + channelID * 10] = true;
+					errorFlags[ErrorDetailsFlag.ChannelStart + channelID * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelWarningCN] = true;
 				}
 				else if (cnValue < warningLimit)
 				{
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Warning: The Sat C/N falls below the warning limit of {1} dB. Current value: {2:F1} dB", channelID, warningLimit, cnValue));
-					errorFlags[40 + channelID * 10] = true;
+					errorFlags[ErrorDetailsFlag.ChannelStart + channelID * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelWarningCN] = true;
 				}
 			}
 		}
@@ -193,7 +193,7 @@ namespace BluBoxControlServer.Business
 				errorDescription.AppendLine(String.Format(@"Card-Warning: Board temperature falls below the warning limit of {0} C. Current temperature: {1} C.", 
 					ConfigurationManager.AppSettings["BordTemperatureMinWarningLevel"],
 					boardTemperature));
-				errorFlag[3] = true;
+				errorFlag[ErrorDetailsFlag.CardWarningBoardTemperatureFallsBelow] = true;
 			}
 		}
 
@@ -207,7 +207,7 @@ namespace BluBoxControlServer.Business
 					ConfigurationManager.AppSettings["BordTemperatureMaxWarningLevel"],
 					boardTemperature));
 
-				errorFlag[4] = true;
+				errorFlag[ErrorDetailsFlag.CardWarningBoardTEmperatureExceeds] = true;
 			}
 		}
 
@@ -249,7 +249,7 @@ namespace BluBoxControlServer.Business
 					ConfigurationManager.AppSettings["FPGATemperatureMaxWarningLevel"],
 					fpgaTemperature));
 
-				errorFlag[1] = true;
+				errorFlag[ErrorDetailsFlag.CardWarningFPGATemperatureExceeds] = true;
 			}
 		}
 
@@ -262,7 +262,7 @@ namespace BluBoxControlServer.Business
 					ConfigurationManager.AppSettings["FPGATemperatureMinWarningLevel"],
 					fpgaTemperature));
 
-				errorFlag[2] = true;
+				errorFlag[ErrorDetailsFlag.CardWarningFPGATemperatureFallsBelow] = true;
 			}
 		}
 
@@ -302,13 +302,13 @@ namespace BluBoxControlServer.Business
 					if (!int.TryParse(channel.SatBER, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out bitErrorRateValue))
 					{
 						errorDescription.AppendLine(String.Format(@"Channel {0}-Error: The value of the Bit Error value can't translated into a numeric value.", channelID));
-						errorFlag[40 + channelID * 10 + ErrorDetailsFlag.OffsetChannelErrorBitErrorValueCantTranlatedIntoNumeric] = true;
+						errorFlag[ErrorDetailsFlag.ChannelStart + channelID * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelErrorBitErrorValueCantTranlatedIntoNumeric] = true;
 					}
 					
 					if(bitErrorRateValue > warningLimit)
 					{
 						errorDescription.AppendLine(String.Format(@"Channel {0}-Warning: Bit error rate exceeds the warning limit of {1}. Current Bit error rate: {2}", channelID, warningLimit, bitErrorRateValue));
-						errorFlag[40 + channelID * 10 + ErrorDetailsFlag.OffsetChannelWarningBitErrorRateExceeds] = true; 
+						errorFlag[ErrorDetailsFlag.ChannelStart + channelID * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelWarningBitErrorRateExceeds] = true; 
 					}
 				}
 			}
@@ -335,17 +335,17 @@ namespace BluBoxControlServer.Business
 						return;
 					}
 					errorDescription.AppendLine(string.Format(@"Card-Error: {0} error. Led color amber", led.Name));
-					errorFlag[20 + lnbID * 10 + 1] = true;
+					errorFlag[ErrorDetailsFlag.LnbStart + lnbID * ErrorDetailsFlag.LnbDistance + ErrorDetailsFlag.OffsetLnbErrorLedColorAmber] = true;
 					break;
 
 				case "flashing":
 					errorDescription.AppendLine(string.Format(@"Card-Error: {0} short circuit. Led flashing", led.Name));
-					errorFlag[20 + lnbID * 10 + 2] = true;
+					errorFlag[ErrorDetailsFlag.LnbStart + lnbID * ErrorDetailsFlag.LnbDistance + ErrorDetailsFlag.OffsetLnbErrorShortCircuit] = true;
 					break;
 
 				case "off":
 					errorDescription.AppendLine(string.Format(@"Card-Error: {0} not locked. Led off", led.Name));
-					errorFlag[20 + lnbID * 10 + 3] = true;
+					errorFlag[ErrorDetailsFlag.LnbStart + lnbID * ErrorDetailsFlag.LnbDistance + ErrorDetailsFlag.OffsetLnbErrorNotLocked] = true;
 					break;
 			}
 		}
@@ -366,17 +366,17 @@ namespace BluBoxControlServer.Business
 			{
 				case "amber":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Error: signal dependent malfunction. Led color amper", channelId + 1));
-					errorFlag[40 + (channelId + 1) * 10 + 4] = true;
+					errorFlag[ErrorDetailsFlag.ChannelStart + (channelId + 1) * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelErrorSignalDependetMalfunction] = true;
 					break;
 
 				case "flashing":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Error: Hardware defect. Led flashing", channelId + 1));
-					errorFlag[40 + (channelId + 1) * 10 + 2] = true;
+					errorFlag[ErrorDetailsFlag.ChannelStart + (channelId + 1) * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelErrorHardwareDefect] = true;
 					break;
 
 				case "off":
 					errorDescription.AppendLine(String.Format(@"Channel {0}-Warning: Channel is off.", channelId + 1));
-					errorFlag[40 + (channelId + 1) * 10 + 3] = true;
+					errorFlag[ErrorDetailsFlag.ChannelStart + (channelId + 1) * ErrorDetailsFlag.ChannelDistance + ErrorDetailsFlag.OffsetChannelWarningChannelOff] = true;
 					break;
 			}
 		}
@@ -395,17 +395,17 @@ namespace BluBoxControlServer.Business
 			{
 				case "amber":
 					errorDescription.AppendLine(@"Card-Warning: High temperature. Fan was turned on. Led color amber");
-					errorFlag[5] = true;
+					errorFlag[ErrorDetailsFlag.CardWarningHighTemperature] = true;
 					break;
 
 				case "flashing":
 					errorDescription.AppendLine(@"Card-Error: Critical temperature, forced shutdown. Led flashing");
-					errorFlag[6] = true;
+					errorFlag[ErrorDetailsFlag.CardErrorCriticalTemperature] = true;
 					break;
 
 				case "off":
 					errorDescription.AppendLine(@"Card-Error: Module not ready to work. Led off");
-					errorFlag[7] = true;
+					errorFlag[ErrorDetailsFlag.CardErrorModuleNotReadyToWork] = true;
 					break;
 			}
 		}
@@ -423,7 +423,7 @@ namespace BluBoxControlServer.Business
 			{
 				case "off":
 					errorDescription.AppendLine(@"Power off. Led off");
-					errorFlag[0] = true;
+					errorFlag[ErrorDetailsFlag.PowerOff] = true;
 					break;
 			}
 		}
