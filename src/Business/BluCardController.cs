@@ -434,7 +434,7 @@ namespace BluBoxControlServer.Business
 		{
 			if (!checkGetHash(bluCard))
 			{
-				errorMessage = string.Format("Invalid firmware.");
+				errorMessage = "Invalid firmware.";
 				return string.Empty;
 			}
 			
@@ -496,7 +496,7 @@ namespace BluBoxControlServer.Business
 		{
 			if (!checkGetHash(bluCard))
 			{
-				errorMessage = string.Format("Invalid firmware.");
+				errorMessage = "Invalid firmware.";
 				return string.Empty;
 			}
 			
@@ -630,13 +630,13 @@ namespace BluBoxControlServer.Business
 		/// Handle with exceptions.
 		/// </summary>
 		/// <param name="bluCard">BluCard that caused the Exception.</param>
-		/// <param name="webException">Exception from the webservice.</param>
-		private static string handleException(BluCard bluCard, Exception webException)
+		/// <param name="exception">Exception from the webservice.</param>
+		private static string handleException(BluCard bluCard, Exception exception)
 		{
 			// The message is logged and also returned, so callers can pass it on as the error
 			// description.
-			var message = string.Format("Error '{0}' while reading from card {1} with port {2}.", webException.Message, bluCard.IP, bluCard.Port);
-			Log.Instance.ErrorException(message, webException);
+			var message = string.Format("Error '{0}' while reading from card {1} with port {2}.", exception.Message, bluCard.IP, bluCard.Port);
+			Log.Instance.ErrorException(message, exception);
 			return message;
 		}
 
@@ -753,13 +753,13 @@ namespace BluBoxControlServer.Business
 				throw new Exception("The serialnumber from the BluBox can't be read. Reset abort.");
 			}
 
-			string hashUrl = string.Format("http://{0}:{1}{2}", bluCard.IP, bluCard.Port, UrlBoxReset);
+			string resetUrl = string.Format("http://{0}:{1}{2}", bluCard.IP, bluCard.Port, UrlBoxReset);
 			// The serial number is inserted as the raw response body, with no trimming.
-			hashUrl = hashUrl.Replace("{SerialNumber}", serialNumber);
+			resetUrl = resetUrl.Replace("{SerialNumber}", serialNumber);
 
 			string status = string.Empty;
 
-			WebRequest request = WebRequest.Create(hashUrl);
+			WebRequest request = WebRequest.Create(resetUrl);
 			request.Timeout = 30000;
 
 			try
@@ -804,11 +804,11 @@ namespace BluBoxControlServer.Business
 		/// <returns>The serialnumber of the BluBox.</returns>
 		private static string GetSerialNumber(BluCard bluCard)
 		{
-			string hashUrl = string.Format("http://{0}:{1}{2}", bluCard.IP, bluCard.Port, UrlBoxSerialNumber);
+			string serialNumberUrl = string.Format("http://{0}:{1}{2}", bluCard.IP, bluCard.Port, UrlBoxSerialNumber);
 
-			string hash = string.Empty;
+			string serialNumber = string.Empty;
 
-			WebRequest request = WebRequest.Create(hashUrl);
+			WebRequest request = WebRequest.Create(serialNumberUrl);
 			request.Timeout = 30000;
 
 			try
@@ -819,7 +819,7 @@ namespace BluBoxControlServer.Business
 				{
 					using (StreamReader reader = new StreamReader(data))
 					{
-						hash = reader.ReadToEnd();
+						serialNumber = reader.ReadToEnd();
 					}
 				}
 			}
@@ -835,7 +835,7 @@ namespace BluBoxControlServer.Business
 			}
 			// This returns the body exactly as received, or an empty string when the request
 			// failed.
-			return hash;
+			return serialNumber;
 		}
 
 		/// <summary>
@@ -853,10 +853,7 @@ namespace BluBoxControlServer.Business
 			{
 				// Success here only means the card answered. The body is not read, and the
 				// response is closed so its connection is free for the next request.
-				using (WebResponse response = request.GetResponse())
-				{
-					Stream data = response.GetResponseStream();
-				}
+				request.GetResponse().Close();
 			}
 			catch (Exception exc)
 			{
