@@ -15,14 +15,10 @@ namespace BluBoxControlServer.Business
 	{
 		public static long Save(BluBox bluBox)
 		{
-			long result;
-
 			if (bluBox.ID == 0L)
-				result = Insert(bluBox);
+				return Insert(bluBox);
 			else
-				result =  Update(bluBox);
-
-			return result;
+				return Update(bluBox);
 		}
 
 		public static List<BluBox> GetAllByCustomer(Customer customer)
@@ -167,11 +163,11 @@ namespace BluBoxControlServer.Business
 				command.Parameters.Add(new SQLiteParameter("@CustomerID") { Value = bluBox.CustomerID });
 				command.Parameters.Add(new SQLiteParameter("@EMail") { Value = bluBox.EMail });
 
-				using (SQLiteCommand command2 = new SQLiteCommand(connection) { CommandText = "SELECT last_insert_rowid()" })
+				using (SQLiteCommand commandId = new SQLiteCommand(connection) { CommandText = "SELECT last_insert_rowid()" })
 				{
 					connection.Open();
 					command.ExecuteNonQuery();
-					bluBox.ID = Convert.ToInt32(command2.ExecuteScalar());
+					bluBox.ID = Convert.ToInt32(commandId.ExecuteScalar());
 					return bluBox.ID;
 				}
 			}

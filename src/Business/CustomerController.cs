@@ -198,11 +198,11 @@ namespace BluBoxControlServer.Business
                         // last_insert_rowid() is tracked per connection, so it must run on the
                         // same connection as the INSERT and after it. Convert.ToInt32 throws
                         // OverflowException once a rowid exceeds int.MaxValue.
-                        using (var myCommand = new SQLiteCommand(sqlcon) { CommandText = "SELECT last_insert_rowid()" })
+                        using (var commandId = new SQLiteCommand(sqlcon) { CommandText = "SELECT last_insert_rowid()" })
                         {
                             sqlcon.Open();
                             sqlcom.ExecuteNonQuery();
-                            customer.ID = Convert.ToInt32(myCommand.ExecuteScalar());
+                            customer.ID = Convert.ToInt32(commandId.ExecuteScalar());
                             return customer.ID;
                         }
                     }

@@ -14,7 +14,6 @@ namespace BluBoxControlServer.Tools
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
         public static void SendEMailMessage(MailMessage message, string smtpServer, int smtpServerPort, string smtpUserName, string smtpPassword, bool useSsl)
         {
-            string server = smtpServer;
             SmtpClient client;
             try
             {
@@ -33,12 +32,12 @@ namespace BluBoxControlServer.Tools
                     // Port 0 means not configured, so SmtpClient's default port applies.
                     if (smtpServerPort != 0)
                     {
-                        client = new SmtpClient(server, smtpServerPort);
+                        client = new SmtpClient(smtpServer, smtpServerPort);
                         SetCredentials(smtpUserName, client, smtpPassword);
                     }
                     else
                     {
-                        client = new SmtpClient(server);
+                        client = new SmtpClient(smtpServer);
                         SetCredentials(smtpUserName, client, smtpPassword);
                     }
                 }
